@@ -86,6 +86,7 @@ namespace Genrsa.Tests
         public void Process_MissingInputCreatesNoOutput()
         {
             File.WriteAllLines(Path.Combine(dir, "ANO-PMSI.$$$.srt"), new[] { Ano(1) });
+            CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
             Etape2Cs etape = new Etape2Cs();
             etape.WksDir = dir;
             etape.AnoFile = Path.Combine(dir, "out.ano");
