@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.IO;
 
 namespace Genrsa
@@ -13,10 +12,6 @@ namespace Genrsa
                 Console.WriteLine("Usage : Example <dossier de travail> <fichier de chainage> <fichier RSA final>");
                 return 1;
             }
-
-            // The step reads dates in the current culture, as on the French systems it was
-            // written for.
-            CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
 
             Etape2Cs etape = new Etape2Cs();
             etape.WksDir = args[0];

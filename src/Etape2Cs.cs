@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 
 namespace Genrsa
@@ -204,12 +205,11 @@ namespace Genrsa
                 try
                 {
                     // The birth date comes from RSA columns 20-21, 22-23 and 24-27 in
-                    // day/month/year order. DateTime.Parse uses the current culture, so how the
-                    // day and month are read depends on the machine settings.
+                    // day/month/year order, read in the fr-FR culture whatever the machine settings.
                     dor = DateTime.Parse(String.Format("{0}/{1}/{2}",
                                 buf2.Substring(20, 22-21+1),
                                 buf2.Substring(POSRSS_AP, 2),
-                                buf2.Substring(24, 28-25+1)));
+                                buf2.Substring(24, 28-25+1)), CultureInfo.GetCultureInfo("fr-FR"));
                     if (dor.Year < 1940)
                     {
                         e = 2;
@@ -229,12 +229,11 @@ namespace Genrsa
 					dconv = DateTime.Parse(String.Format("{0}/{1}/{2}",
 						f.ToString().PadLeft(2, '0'),
                         g.ToString().PadLeft(2, '0'),
-                        h.ToString().PadLeft(4, '0')));
+                        h.ToString().PadLeft(4, '0')), CultureInfo.GetCultureInfo("fr-FR"));
 				}
 				catch
 				{
-					// Day 1 to 27 and month 1 to 11 are valid in any order. This can fail only if
-					// the current culture reads the text in another layout.
+					// Day 1 to 27 and month 1 to 11 always make a valid day/month/year date.
 					throw new InvalidOperationException(
 						string.Format(@"Problème pour transformer le numéro de RSA 
 						(composante 'date de naissance' de la clé RSS):

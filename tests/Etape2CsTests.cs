@@ -37,7 +37,8 @@ namespace Genrsa.Tests
         {
             File.WriteAllLines(Path.Combine(dir, "ANO-PMSI.$$$.srt"), ano);
             File.WriteAllLines(Path.Combine(dir, "RSAb.$$$.srt"), rsa);
-            CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+            // A culture that reads dates month first: the step must still read them day first.
+            CultureInfo.CurrentCulture = new CultureInfo("en-US");
             Etape2Cs etape = new Etape2Cs();
             etape.WksDir = dir;
             etape.AnoFile = Path.Combine(dir, "out.ano");
@@ -86,7 +87,6 @@ namespace Genrsa.Tests
         public void Process_MissingInputCreatesNoOutput()
         {
             File.WriteAllLines(Path.Combine(dir, "ANO-PMSI.$$$.srt"), new[] { Ano(1) });
-            CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
             Etape2Cs etape = new Etape2Cs();
             etape.WksDir = dir;
             etape.AnoFile = Path.Combine(dir, "out.ano");
