@@ -193,7 +193,7 @@ namespace Genrsa
                 e = 0;
                 c = 0;
                 for (d = 0; d < 17; d++)
-                    c += (int)b[d + 6];
+                    c += b[d + 6];
 
                 // The sum of the character codes gives a date that depends only on the key: day 1
                 // to 27, month 1 to 11, year 1940 to 1950. Example: c = 1000 gives f = 2, g = 11,
@@ -517,17 +517,17 @@ namespace Genrsa
                 // The finally block closes every stream that was opened, even when an exception
                 // occurs partway through.
                 if (ent1 != null)
-                    ((System.IO.TextReader)ent1).Close();
+                    ent1.Close();
                 if (ent2 != null)
-                    ((System.IO.TextReader)ent2).Close();
+                    ent2.Close();
                 if (sor2 != null)
-                    ((System.IO.TextWriter)sor2).Close();
+                    sor2.Close();
                 if (sor1 != null)
-                    ((System.IO.TextWriter)sor1).Close();
+                    sor1.Close();
                 if (ptferr != null)
-                    ((System.IO.TextWriter)ptferr).Close();
+                    ptferr.Close();
                 if (ptflog != null)
-                    ((System.IO.TextWriter)ptflog).Close();
+                    ptflog.Close();
             }
         }
 
