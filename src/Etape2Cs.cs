@@ -101,7 +101,7 @@ namespace Genrsa
                     //  n° de RSS : 2 clés résultant en 2 n° anonymes différents
                     // On écarte le 2nd n° anonyme
                     if (String.Compare(oldbuf1,
-                            POSRSS_AP, buf1, POSRSS_AP, POSRSS_AP + 20 - POSRSS_AP) == 0)
+                            POSRSS_AP, buf1, POSRSS_AP, 20) == 0)
                     {
                         ptferr.WriteLine(
                             "B10 - Fichier ANO-PMSI : N° de RSS correspondant à " +
@@ -208,7 +208,7 @@ namespace Genrsa
                     // day/month/year order, read in the fr-FR culture whatever the machine settings.
                     dor = DateTime.Parse(String.Format("{0}/{1}/{2}",
                                 buf2.Substring(20, 22-21+1),
-                                buf2.Substring(POSRSS_AP, 2),
+                                buf2.Substring(22, 24-23+1),
                                 buf2.Substring(24, 28-25+1)), CultureInfo.GetCultureInfo("fr-FR"));
                     if (dor.Year < 1940)
                     {
@@ -377,8 +377,8 @@ namespace Genrsa
                     // ANO-PMSI line and 20 characters starting at offset 0 of the RSA line. Both
                     // files must be sorted on this key in the same order, or matching pairs will
                     // be reported as A10/A20 errors.
-                    res = String.Compare(buf1, POSRSS_AP, buf2, 0, POSRSS_AP + 20 - POSRSS_AP);
-                                        if (res < 0)
+                    res = String.Compare(buf1, POSRSS_AP, buf2, 0, 20);
+                    if (res < 0)
                     {
                         if (eof1)
                         {
