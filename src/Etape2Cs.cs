@@ -168,7 +168,7 @@ namespace Genrsa
         /// shorter lines throw.
         /// </summary>
         private void sortie(string buf1, string buf2, int flag,
-						StreamWriter ptferr, StreamWriter sor1, StreamWriter sor2)
+						StreamWriter ptferr, StreamWriter sorrsa, StreamWriter sorano)
         {
             string a;
             string b;
@@ -180,7 +180,7 @@ namespace Genrsa
             i = NUM_FMT_ANO + NUM_FMT_VH_STC;
             if (flag != 0)
             {
-                sor1.WriteLine("{0}{1}{2}",
+                sorrsa.WriteLine("{0}{1}{2}",
 						buf2.Substring(36, 12),
 						nblsor.ToString().PadLeft(10, '0'),
 						buf2.Substring(58));
@@ -271,7 +271,7 @@ namespace Genrsa
                     lp2 = "9";
                 }
 
-                sor2.WriteLine("{0}{1}{2}{3}{4}{5}{6}{7}{8}{9}{10}{11}{12}",
+                sorano.WriteLine("{0}{1}{2}{3}{4}{5}{6}{7}{8}{9}{10}{11}{12}",
 								buf2.Substring(36, 44-36+1), // nss
                                 i, // ano-version-algo-version
                                 buf2.Substring(97, 102-97+1), // session
@@ -289,7 +289,7 @@ namespace Genrsa
             }
             else
             {
-                sor1.WriteLine("{0}{1}{2}",
+                sorrsa.WriteLine("{0}{1}{2}",
 								buf2.Substring(36, 12),
 								nblsor.ToString().PadLeft(10, '0'),
 								buf2.Substring(58));
@@ -297,7 +297,7 @@ namespace Genrsa
                 // value follows, and the anonymous and key fields are X filler.
                 j = String.Empty.PadLeft(120, 'X');
 
-                sor2.WriteLine("{0}{1}{2}99999{3}9{4}{5}{6}{7}{8}",
+                sorano.WriteLine("{0}{1}{2}99999{3}9{4}{5}{6}{7}{8}",
 								buf2.Substring(36, 44-36+1),
                                 i,
                                 buf2.Substring(97, 102-97+1),
@@ -324,7 +324,7 @@ namespace Genrsa
 
             string buf1, buf2, oldbuf1;
             StreamReader ent1 = null, ent2 = null;
-            StreamWriter sor1 = null, sor2 = null;
+            StreamWriter sorano = null, sorrsa = null;
             StreamWriter ptferr = null, ptflog = null;
 
             // The initial fillers only seed the first oldbuf comparisons, before any line has been
@@ -338,8 +338,8 @@ namespace Genrsa
                 ent2 = new StreamReader(ficrsab, System.Text.Encoding.Default);
                 // The two output files are overwritten on each run. The error and log files below
                 // are opened in append mode, so they keep earlier runs.
-                sor2 = new StreamWriter(RsaFile, false, System.Text.Encoding.Default);
-                sor1 = new StreamWriter(AnoFile, false, System.Text.Encoding.Default);
+                sorrsa = new StreamWriter(RsaFile, false, System.Text.Encoding.Default);
+                sorano = new StreamWriter(AnoFile, false, System.Text.Encoding.Default);
                 ptferr = new StreamWriter(ficerr, true, System.Text.Encoding.Default);
                 ptflog = new StreamWriter(ficlog, true, System.Text.Encoding.Default);
 
@@ -393,10 +393,7 @@ namespace Genrsa
                                 // into the output record, and sortie sets it back to "0" after
                                 // writing.
                                 cret = "1";
-                                // The writers are passed in swapped order. The sortie parameter
-                                // sor1 receives the writer opened on RsaFile, and its sor2
-                                // parameter receives the writer opened on AnoFile.
-                                sortie(buf1, buf2, 0, ptferr, sor2, sor1);
+                                sortie(buf1, buf2, 0, ptferr, sorrsa, sorano);
                                 nba10++;
                             }
                         }
@@ -456,7 +453,7 @@ namespace Genrsa
                         // An RSA line without a matching key is still written, as a filler record.
                         // Nothing is written once the RSA file is exhausted.
                         if (!eof2)
-                            sortie(buf1, buf2, 0, ptferr, sor2, sor1);
+                            sortie(buf1, buf2, 0, ptferr, sorrsa, sorano);
                         old1 = false;
                         old2 = true;
                     }
@@ -465,7 +462,7 @@ namespace Genrsa
                         // A key match found after the RSA file has ended produces no output.
                         if (!eof2)
                         {
-                            sortie(buf1, buf2, 1, ptferr, sor2, sor1);
+                            sortie(buf1, buf2, 1, ptferr, sorrsa, sorano);
                         }
                         old1 = true;
                         old2 = true;
@@ -520,10 +517,10 @@ namespace Genrsa
                     ent1.Close();
                 if (ent2 != null)
                     ent2.Close();
-                if (sor2 != null)
-                    sor2.Close();
-                if (sor1 != null)
-                    sor1.Close();
+                if (sorrsa != null)
+                    sorrsa.Close();
+                if (sorano != null)
+                    sorano.Close();
                 if (ptferr != null)
                     ptferr.Close();
                 if (ptflog != null)
