@@ -170,38 +170,38 @@ namespace Genrsa
         private void sortie(string buf1, string buf2, int flag,
 						StreamWriter ptferr, StreamWriter sorrsa, StreamWriter sorano)
         {
-            string a;
-            string b;
-            int c, d, e, f, g, h;
-            string i, j;
+            string age;
+            string rss;
+            int keySum, d, dateCode, day, month, year;
+            string version, filler;
             DateTime dor = DateTime.Now;
 
             nblsor++;
-            i = NUM_FMT_ANO + NUM_FMT_VH_STC;
+            version = NUM_FMT_ANO + NUM_FMT_VH_STC;
             if (flag != 0)
             {
                 sorrsa.WriteLine("{0}{1}{2}",
 						buf2.Substring(36, 12),
 						nblsor.ToString().PadLeft(10, '0'),
 						buf2.Substring(58));
-                // b is the first five characters of buf1, then cret, then buf1 characters 5 to 21.
-                // So b[6..22] are exactly buf1[5..21].
-                b = String.Format("{0}{1}{2}",
+                // rss is the first five characters of buf1, then cret, then buf1 characters 5 to 21.
+                // So rss[6..22] are exactly buf1[5..21].
+                rss = String.Format("{0}{1}{2}",
 						buf1.Substring(0, 5),
                        cret,
 						buf1.Substring(5, 17));
-                e = 0;
-                c = 0;
+                dateCode = 0;
+                keySum = 0;
                 for (d = 0; d < 17; d++)
-                    c += b[d + 6];
+                    keySum += rss[d + 6];
 
                 // The sum of the character codes gives a date that depends only on the key: day 1
-                // to 27, month 1 to 11, year 1940 to 1950. Example: c = 1000 gives f = 2, g = 11,
-                // h = 1950, so the text is "02/11/1950".
-                f = (c % 27) + 1;
-                g = (c % 11) + 1;
-                h = 1940 + (c % 11);
-                a = buf2.Substring(20, 24-21+1);
+                // to 27, month 1 to 11, year 1940 to 1950. Example: keySum = 1000 gives day = 2,
+                // month = 11, year = 1950, so the text is "02/11/1950".
+                day = (keySum % 27) + 1;
+                month = (keySum % 11) + 1;
+                year = 1940 + (keySum % 11);
+                age = buf2.Substring(20, 24-21+1);
                 try
                 {
                     // The birth date comes from RSA columns 20-21, 22-23 and 24-27 in
@@ -212,24 +212,24 @@ namespace Genrsa
                                 buf2.Substring(24, 28-25+1)), CultureInfo.GetCultureInfo("fr-FR"));
                     if (dor.Year < 1940)
                     {
-                        e = 2;
+                        dateCode = 2;
                     }
                 }
                 catch
                 {
-                    // e is 0 for a valid date, 1 for an unparsable one and 2 for a year before
+                    // dateCode is 0 for a valid date, 1 for an unparsable one and 2 for a year before
                     // 1940. The value is written into the rss field, and any value other than 0
                     // gives an age of "XXXXX".
-                    e = 1;
+                    dateCode = 1;
                 }
 
 				DateTime dconv;
 				try
 				{
 					dconv = DateTime.Parse(String.Format("{0}/{1}/{2}",
-						f.ToString().PadLeft(2, '0'),
-                        g.ToString().PadLeft(2, '0'),
-                        h.ToString().PadLeft(4, '0')), CultureInfo.GetCultureInfo("fr-FR"));
+						day.ToString().PadLeft(2, '0'),
+                        month.ToString().PadLeft(2, '0'),
+                        year.ToString().PadLeft(4, '0')), CultureInfo.GetCultureInfo("fr-FR"));
 				}
 				catch
 				{
@@ -239,16 +239,16 @@ namespace Genrsa
 						(composante 'date de naissance' de la clé RSS):
 						Date d'origine :'{0}' et sa traduction '{1}'/'{2}'/'{3}'.", 
 						buf1.Substring(0, 5) + cret + buf1.Substring(5, 17),
-						g.ToString().PadLeft(2, '0'),
-                        f.ToString().PadLeft(2, '0'),
-                        h.ToString().PadLeft(4, '0')));
+						month.ToString().PadLeft(2, '0'),
+                        day.ToString().PadLeft(2, '0'),
+                        year.ToString().PadLeft(4, '0')));
 				}
-				b = String.Format("{0}{1}{2}{3}",
+				rss = String.Format("{0}{1}{2}{3}",
 						buf1.Substring(0, 5),
 						cret,
-						e,
+						dateCode,
 						buf1.Substring(5, 17));
-                if (e == 0)
+                if (dateCode == 0)
                 {
 					TimeSpan ts;
 
@@ -257,11 +257,11 @@ namespace Genrsa
 					// is whole. Example: a 10-day gap gives "00010".
 					ts = dor.Subtract(dconv);
                     if (ts.Duration().TotalDays > 99999)
-                        a = "99999";
+                        age = "99999";
                     else
-                        a = ts.Duration().TotalDays.ToString().PadLeft(5, '0');
+                        age = ts.Duration().TotalDays.ToString().PadLeft(5, '0');
                 }
-                else a = "XXXXX";
+                else age = "XXXXX";
 
                 string lp2 = " ";
                 // Column 64 of the ANO-PMSI line set to "0" makes this output field "9". Any other
@@ -273,10 +273,10 @@ namespace Genrsa
 
                 sorano.WriteLine("{0}{1}{2}{3}{4}{5}{6}{7}{8}{9}{10}{11}{12}",
 								buf2.Substring(36, 44-36+1), // nss
-                                i, // ano-version-algo-version
+                                version, // ano-version-algo-version
                                 buf2.Substring(97, 102-97+1), // session
-                                b, // rss
-                                a, // age jours
+                                rss, // rss
+                                age, // age jours
                                 nblsor.ToString().PadLeft(10, '0'),
                                 buf2.Substring(20, 27-20+1), // ogen
                                 buf2.Substring(28, 35-28+1), // sdem
@@ -295,15 +295,15 @@ namespace Genrsa
 								buf2.Substring(58));
                 // The unmatched record keeps the RSA identifiers. The age is "99999", the cret
                 // value follows, and the anonymous and key fields are X filler.
-                j = String.Empty.PadLeft(120, 'X');
+                filler = String.Empty.PadLeft(120, 'X');
 
                 sorano.WriteLine("{0}{1}{2}99999{3}9{4}{5}{6}{7}{8}",
 								buf2.Substring(36, 44-36+1),
-                                i,
+                                version,
                                 buf2.Substring(97, 102-97+1),
-                                cret, j.Substring(0, 23),
+                                cret, filler.Substring(0, 23),
                                 nblsor.ToString().PadLeft(10, '0'),
-                                buf2.Substring(20, 27-20+1), buf2.Substring(28, 35-28+1), j.Substring(0, 78));
+                                buf2.Substring(20, 27-20+1), buf2.Substring(28, 35-28+1), filler.Substring(0, 78));
             }
             // nbok counts records written while cret is "0". This covers every matched record and
             // never an unmatched one.
