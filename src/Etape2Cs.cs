@@ -201,7 +201,6 @@ namespace Genrsa
                 day = (keySum % 27) + 1;
                 month = (keySum % 11) + 1;
                 year = 1940 + (keySum % 11);
-                age = buf2.Substring(20, 24-21+1);
                 try
                 {
                     // The birth date comes from RSA columns 20-21, 22-23 and 24-27 in
